@@ -1,6 +1,6 @@
 namespace SytaNo.Models;
 
 /// <summary>
-/// ShouldNotifyUser lets a failed or informational result stay silent in the UI.
+/// RetryPromptAllowed false lets a failed or informational result stay silent in the UI.
 /// </summary>
-public sealed record CallResult(bool Success, string Message = "", bool ShouldNotifyUser = true);
+public sealed record CallResult(bool Success, string Message = "", bool RetryPromptAllowed = true);
