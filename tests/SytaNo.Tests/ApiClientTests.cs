@@ -73,8 +73,7 @@ public sealed class ApiClientTests(ApiServerFixture server) : IClassFixture<ApiS
 
         var support = await api.GetWhatsAppSupportConfigurationAsync(None);
 
-        Assert.True(support.Enabled);
-        Assert.Equal("919845012345", new string(support.Number.Where(char.IsAsciiDigit).ToArray()));
+        Assert.Equal((true, "+91 98450 12345"), (support.Enabled, support.Number));
     }
 
     [Fact]
@@ -127,7 +126,7 @@ public sealed class ApiClientTests(ApiServerFixture server) : IClassFixture<ApiS
         using var api = new DorbeVioApiClient(session);
         var number = "0" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
         for (var index = 0; index < 3; index++)
-            await api.CreateCallAsync(Guid.NewGuid(), index == 0 ? "INBOUND" : "OUTBOUND", number, DateTimeOffset.UtcNow.AddMinutes(index), None);
+            await api.CreateCallAsync(Guid.NewGuid(), index == 2 ? "INBOUND" : "OUTBOUND", number, DateTimeOffset.UtcNow.AddSeconds(-index), None);
 
         var last = await api.GetCallHistoryAsync(9, 2, DateTime.Today, DateTime.Today, number, None);
         Assert.Equal((2, 2, 3), (last.Page, last.TotalPages, last.TotalItems));
