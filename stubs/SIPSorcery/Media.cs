@@ -63,12 +63,11 @@ namespace SIPSorcery.Media
     public sealed class VoIPMediaSession(MediaEndPoints mediaEndPoints)
     {
         public bool AcceptRtpFromAny { get; set; }
-        public bool IsClosed { get; private set; }
 
         /// <summary>Never raised here: no RTP reaches this machine.</summary>
         public event Action<IPEndPoint, SDPMediaTypesEnum, RTPPacket>? OnRtpPacketReceived;
 
-        public void Close(string reason) => IsClosed = true;
+        public void Close(string reason) { }
     }
 }
 

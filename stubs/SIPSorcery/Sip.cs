@@ -137,7 +137,6 @@ namespace SIPSorcery.SIP.App
 
     public sealed class SIPServerUserAgent(SIPRequest request)
     {
-        public SIPRequest Request { get; } = request;
         public SIPResponseStatusCodesEnum? RejectedWith { get; private set; }
 
         public void Reject(SIPResponseStatusCodesEnum status) => RejectedWith = status;
