@@ -58,10 +58,11 @@ public sealed class DorbeVioApiClient : IDisposable
         var login = await loginResponse.Content.ReadFromJsonAsync<LoginDto>(JsonOptions, cancellationToken)
             ?? throw new ApiException("The server returned an invalid login response.");
 
-        // The token is installed on the shared client before the SIP request, which needs it; if
-        // that request fails, the header stays set for later calls.
+        // The token and its expiry are installed on the shared client before the SIP request,
+        // which needs the token; if that request fails, both stay set for later calls.
         _http.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", login.AccessToken);
+        _accessTokenExpiresAt = login.ExpiresAt;
         using var sipResponse = await _http.GetAsync("/api/me/sip-account", cancellationToken);
         // A 404 here means no extension is assigned, so it gets its own message before the generic
         // failure handling.

@@ -10,13 +10,16 @@ public sealed class ApiClientTests(ApiServerFixture server) : IClassFixture<ApiS
     [Fact]
     public async Task SignIn_ReturnsTheSessionAndAValidSipAccount()
     {
-        var (session, account) = await server.SignInAsync("asha", "asha-pass-1");
+        using var api = new DorbeVioApiClient(server.BaseUri);
+        var (session, account) = await api.LoginAndGetSipAccountAsync("asha", "asha-pass-1", None);
 
         Assert.Equal("Asha Rao", session.User.FullName);
         Assert.Equal("Northwind Contact Centre", session.Organization.Name);
         Assert.True(session.ExpiresAt > DateTimeOffset.UtcNow);
         Assert.Equal("1001", account.Username);
         Assert.Equal("sip:127.0.0.1:5060;transport=udp", account.Registrar);
+        // With no saved credentials, the signed-in client goes on with its own token.
+        Assert.NotEmpty(await api.GetDispositionsAsync(None));
     }
 
     [Fact]
