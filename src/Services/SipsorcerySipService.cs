@@ -129,7 +129,7 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
                 // byte instead of reading past the recorded data.
                 for (var i = 0; i + 1 < e.BytesRecorded; i += 2)
                 {
-                    var sample = Math.Abs(BitConverter.ToInt16(e.Buffer, i));
+                    var sample = Math.Abs((int)BitConverter.ToInt16(e.Buffer, i));
                     if (sample > Volatile.Read(ref peak)) Interlocked.Exchange(ref peak, sample);
                 }
             };
@@ -301,9 +301,13 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
             if (_incoming is null) throw new InvalidOperationException("There is no incoming call to answer.");
             CreateMedia();
             // The incoming request is cleared whether or not the answer succeeds, so a later
-            // Answer or Reject reports that there is no call.
-            var accepted = await _userAgent!.Answer(_incoming, _media).WaitAsync(cancellationToken);
+            // Answer or Reject reports that there is no call. A failed or cancelled answer
+            // releases the media and audio devices it opened.
+            bool accepted;
+            try { accepted = await _userAgent!.Answer(_incoming, _media).WaitAsync(cancellationToken); }
+            catch { await CloseMediaAsync(); throw; }
             _incoming = null;
+            if (!accepted) await CloseMediaAsync();
             Publish(_registrationState, accepted ? CallState.Active : CallState.Failed,
                 accepted ? "Call connected" : "Answer failed");
         }
