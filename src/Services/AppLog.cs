@@ -24,7 +24,7 @@ public static class AppLog
             Directory.CreateDirectory(DirectoryPath);
             // Line breaks are flattened to spaces so that each entry stays on a single log line.
             var sanitized = message.Replace('\r', ' ').Replace('\n', ' ');
-            var line = $"{DateTimeOffset.UtcNow:O} [{level}] {sanitized}{(exception is null ? "" : " | " + exception.GetType().Name + ": " + exception.Message)}{Environment.NewLine}";
+            var line = $"{DateTimeOffset.UtcNow:O} [{level}] {sanitized}{(exception is null ? "" : " | " + exception.GetType().Name + ": " + exception.Message.Replace('\r', ' ').Replace('\n', ' '))}{Environment.NewLine}";
             // The gate serialises appends from concurrent callers so their lines do not
             // interleave.
             await Gate.WaitAsync();
