@@ -173,11 +173,10 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
                     : $"{destination}@{_account!.SipServer}:{_account.SipPort};transport={_account.Transport.ToLowerInvariant()}";
                 Publish(_registrationState, CallState.Calling, "Calling...", destination);
                 StartRingback();
-                var account = _account!;
                 var acceptedTask = _userAgent.Call(
                     target,
-                    account.Username,
-                    account.Password,
+                    _account!.Username,
+                    _account.Password,
                     _media,
                     0);
                 // Waits for the call to be accepted, with a 120-second limit. The progress
@@ -376,8 +375,7 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            var muted = !IsMuted;
-            IsMuted = muted;
+            IsMuted = !IsMuted;
             if (_userAgent?.IsCallActive == true && _audio is not null)
             {
                 // Mute pauses the whole audio endpoint while a call is active. With no call
@@ -427,7 +425,7 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
         // Maps the key to its tone code by its position in the keypad string: digits keep their
         // own value, '*' becomes 10 and '#' becomes 11. For example, '7' sends 7 and '#' (position
         // 11) sends 11.
-        await _userAgent!.SendDtmf((byte)(value <= 9 ? value : value == 10 ? 10 : 11)).WaitAsync(cancellationToken);
+        await _userAgent!.SendDtmf((byte)value).WaitAsync(cancellationToken);
     }
 
     private void WireUserAgent(SIPUserAgent agent)
@@ -549,7 +547,7 @@ public sealed class SipsorcerySipService : ISipService, IAsyncDisposable
         lock (_recordingLock)
         {
             if (_recordingWriter is null) return;
-            _recordingWriter.Add(packet.Payload, packet.Header.PayloadType == 8, false);
+            _recordingWriter.Add(packet.Payload, payloadType == 8, false);
         }
     }
     private void StopRecordingCore()
